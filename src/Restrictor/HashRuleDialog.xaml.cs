@@ -80,6 +80,7 @@ namespace Restrictor
                     cmbLevel.Items.Add(value);
                 }
             }
+            cmbLevel.SelectedItem = Rule?.Level;
         }
 
         // Event: Datei für die Hash-Regel wählen

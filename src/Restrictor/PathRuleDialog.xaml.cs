@@ -76,6 +76,7 @@ namespace Restrictor
                     cmbLevel.Items.Add(value);
                 }
             }
+            cmbLevel.SelectedItem = Rule?.Level;
             edtPath.Focus();
             edtPath.SelectAll();
         }
