@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using Restrictor;
 using Restrictor.Model;
 using Xunit;
 
