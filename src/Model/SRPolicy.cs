@@ -184,9 +184,16 @@ namespace Restrictor.Model
           _rules = value;
           NotifyPropertyChanged("Rules");
           if (_rules != null)
-            _rules.CollectionChanged += Rules_CollectionChanged;
+            HookRules();
         }
       }
+    }
+
+    private void HookRules()
+    {
+      _rules.CollectionChanged += Rules_CollectionChanged;
+      foreach (Rule rule in _rules)
+        rule.PropertyChanged += Rule_PropertyChanged;
     }
 
     private void Rules_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -567,7 +574,7 @@ namespace Restrictor.Model
       IsModified = false;
       ConflictingFolders = new List<string>();
       if (_rules != null)
-        _rules.CollectionChanged += Rules_CollectionChanged;
+        HookRules();
     }
 
     #endregion ISerializable

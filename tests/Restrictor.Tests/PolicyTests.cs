@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -78,6 +79,13 @@ namespace Restrictor.Tests
 
       policy.IsModified = false;
       rule.Level = PolicyLevel.Restricted;
+      Assert.True(policy.IsModified);
+
+      // ResetToDefaults, ResetToRecommendations and an import hand in a filled collection
+      var handedIn = Unrestricted(@"C:\Daten");
+      policy.Rules = new ObservableCollection<Rule> { handedIn };
+      policy.IsModified = false;
+      handedIn.Level = PolicyLevel.Restricted;
       Assert.True(policy.IsModified);
     }
 
