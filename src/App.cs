@@ -139,6 +139,10 @@ namespace Restrictor {
               // for each directory inside that is writeable to non-admins, generate restricted rule (if no other rule for that directory exist)
               // only for unrestricted path rules
               string dirName = pathRule.GetAbsolutePath();
+              // a rule for a file, a wildcard or a missing folder has no folders to scan
+              if(!Directory.Exists(dirName)) {
+                continue;
+              }
               foreach(var dir in WriteableSubDirs(new DirectoryInfo(dirName), true)) {
                 Model.PathRule newRule = new Model.PathRule();
                 newRule.Key = Guid.NewGuid();
@@ -162,6 +166,9 @@ namespace Restrictor {
         _worker.RunWorkerCompleted += (snd, args) => {
           txtProgress.Text = "";
           ToggleStatus();
+          if(args.Error != null) {
+            MessageBox.Show(this, "Die Suche wurde wegen eines Fehlers abgebrochen:\r\n\r\n" + args.Error.Message, App.AppName, MessageBoxButton.OK, MessageBoxImage.Error);
+          }
         };
       }
       ToggleStatus();

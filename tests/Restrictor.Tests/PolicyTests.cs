@@ -62,6 +62,12 @@ namespace Restrictor.Tests
       policy.Rules.Add(Unrestricted(@"%HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\ProgramW6432Dir%", true));
       Assert.False(policy.CheckPlausibility());
 
+      // An expandable path may also name an environment variable, alone or with a subfolder
+      policy.Rules.Add(Unrestricted("%SystemRoot%", true));
+      Assert.False(policy.CheckPlausibility());
+      Environment.SetEnvironmentVariable("RESTRICTOR_TEST", @"C:\Daten");
+      Assert.Equal(@"C:\Daten\Tools", Unrestricted(@"%RESTRICTOR_TEST%\Tools", true).GetAbsolutePath());
+
       foreach (string folder in folders.Distinct())
         policy.Rules.Add(Unrestricted(folder));
       Assert.True(policy.CheckPlausibility());

@@ -86,11 +86,16 @@ namespace Restrictor.Model
         {
             if (PathIsExpand)
             {
-                string path = Path.Trim(new[] { '%' });
-                string valueName = path.Substring(path.LastIndexOf('\\') + 1);
-                path = path.Substring(0, path.LastIndexOf('\\'));
+                // %HKEY_...\Key\Value% reads the registry, possibly followed by a subfolder; else environment variables
+                int end = Path.StartsWith("%HKEY_") ? Path.IndexOf('%', 1) : -1;
+                string path = end > 0 ? Path.Substring(1, end - 1) : "";
+                int sep = path.LastIndexOf('\\');
+                if (sep < 0)
+                    return Environment.ExpandEnvironmentVariables(Path);
+                string valueName = path.Substring(sep + 1);
+                path = path.Substring(0, sep);
 
-                return Registry.GetValue(path, valueName, "").ToString();
+                return Registry.GetValue(path, valueName, "") + Path.Substring(end + 1);
             }
             else
                 return Path;
