@@ -518,12 +518,12 @@ namespace Restrictor.Model
         // Unrestricted will work
         return true;
       bool wdok = false;
-      bool pf32ok = false;
+      bool pfok = false;
       // The x86 Program Files folder is only checked on 64-bit operating systems
-      bool pf64ok = !Environment.Is64BitOperatingSystem;
+      bool pfx86ok = !Environment.Is64BitOperatingSystem;
       string windir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-      string pf32 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-      string pf64 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+      string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+      string pfx86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
       foreach (Rule rule in Rules)
       {
         PathRule pathRule = rule as PathRule;
@@ -533,20 +533,20 @@ namespace Restrictor.Model
           string path = pathRule.GetAbsolutePath();
           if (string.Compare(path, windir, true) == 0)
             wdok = true;
-          if (string.Compare(path, pf32, true) == 0)
-            pf32ok = true;
-          if (string.Compare(path, pf64, true) == 0)
-            pf64ok = true;
-          if (wdok & pf32ok & pf64ok)
+          if (string.Compare(path, pf, true) == 0)
+            pfok = true;
+          if (string.Compare(path, pfx86, true) == 0)
+            pfx86ok = true;
+          if (wdok & pfok & pfx86ok)
             return true;
         }
       }
       if (!wdok)
         ConflictingFolders.Add(windir);
-      if (!pf32ok)
-          ConflictingFolders.Add(pf32);
-      if (!pf64ok)
-          ConflictingFolders.Add(pf64);
+      if (!pfok)
+          ConflictingFolders.Add(pf);
+      if (!pfx86ok)
+          ConflictingFolders.Add(pfx86);
       return false;
     }
 
