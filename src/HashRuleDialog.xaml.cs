@@ -94,7 +94,7 @@ namespace Restrictor
                 var lines = Rule.Name.Split(new String[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                 if (lines.Length > 0)
                 {
-                    dlg.FileName = (String)lines[0];
+                    dlg.FileName = lines[0];
                 }
             }
             if (dlg.ShowDialog(this) == true)
@@ -102,22 +102,21 @@ namespace Restrictor
                 _newFileName = dlg.FileName;
                 System.IO.FileInfo info = new System.IO.FileInfo(_newFileName);
                 System.Diagnostics.FileVersionInfo versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(_newFileName);
-                String item1, item2;
-                item1 = info.Name;
+                String name, size;
+                name = info.Name;
                 if (versionInfo != null && !String.IsNullOrWhiteSpace(versionInfo.FileVersion))
                 {
-                    item1 += String.Format("\r\nVersion {0}", versionInfo.FileVersion);
+                    name += String.Format("\r\nVersion {0}", versionInfo.FileVersion);
                 }
                 if (info.Length < 1024)
                 {
-                    item2 = String.Format("{0} Bytes", info.Length);
+                    size = String.Format("{0} Bytes", info.Length);
                 }
                 else
                 {
-                    item2 = String.Format("{0} KB", info.Length / 1024 + 1);
+                    size = String.Format("{0} KB", info.Length / 1024 + 1);
                 }
-                String s = String.Format("{0}\r\n{1}\r\n{2:dd.MM.yyyy  HH:mm:ss}", item1, item2, info.LastWriteTime);
-                edtName.Text = s;
+                edtName.Text = String.Format("{0}\r\n{1}\r\n{2:dd.MM.yyyy  HH:mm:ss}", name, size, info.LastWriteTime);
                 _itemSize = (UInt64)info.Length;
                 btnOK.IsEnabled = true;
             }
@@ -126,16 +125,16 @@ namespace Restrictor
         // Event: Auf OK klicken
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            var metaData = this.Rule as Model.HashRule;
-            metaData.LastModified = DateTime.Now;
-            metaData.Description = edtDescription.Text;
-            metaData.Level = (Model.PolicyLevel)cmbLevel.SelectedItem;
-            metaData.FriendlyName = edtName.Text;
+            var rule = this.Rule as Model.HashRule;
+            rule.LastModified = DateTime.Now;
+            rule.Description = edtDescription.Text;
+            rule.Level = (Model.PolicyLevel)cmbLevel.SelectedItem;
+            rule.FriendlyName = edtName.Text;
             if (!String.IsNullOrEmpty(_newFileName))
             {
-                metaData.CalcHashes(_newFileName);
+                rule.CalcHashes(_newFileName);
             }
-            metaData.ItemSize = _itemSize;
+            rule.ItemSize = _itemSize;
             DialogResult = true;
         }
     }

@@ -92,18 +92,18 @@ namespace Restrictor
             owner.AssignHandle((new WindowInteropHelper(this)).Handle);
             if (dlg.ShowDialog(owner) == System.Windows.Forms.DialogResult.OK)
             {
-                edtPath.Text = (String)dlg.SelectedPath;
+                edtPath.Text = dlg.SelectedPath;
             }
         }
 
         // Event: Auf OK klicken
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            var metaData = this.Rule as Model.PathRule;
-            metaData.LastModified = DateTime.Now;
-            metaData.Description = edtDescription.Text;
-            metaData.Level = (Model.PolicyLevel)cmbLevel.SelectedItem;
-            metaData.Path = edtPath.Text;
+            var rule = this.Rule as Model.PathRule;
+            rule.LastModified = DateTime.Now;
+            rule.Description = edtDescription.Text;
+            rule.Level = (Model.PolicyLevel)cmbLevel.SelectedItem;
+            rule.Path = edtPath.Text;
             DialogResult = true;
         }
 

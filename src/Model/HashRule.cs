@@ -178,8 +178,7 @@ namespace Restrictor.Model
 
         public override RuleDialog GetDialog()
         {
-            RuleDialog dlgRule = new HashRuleDialog() { Rule = this };
-            return dlgRule;
+            return new HashRuleDialog() { Rule = this };
         }
 
         protected override void NotifyPropertyChanged(string propertyName)

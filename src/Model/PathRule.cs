@@ -78,8 +78,7 @@ namespace Restrictor.Model
 
         public override RuleDialog GetDialog()
         {
-            RuleDialog dlgRule = new PathRuleDialog() { Rule = this };
-            return dlgRule;
+            return new PathRuleDialog() { Rule = this };
         }
 
         public string GetAbsolutePath()
