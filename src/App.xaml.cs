@@ -13,12 +13,12 @@ namespace Restrictor
         // Start beim Programmstart
         // Die Optionen werden direkt hier interpretiert und das Hauptfenster entsprechend gesteuert.
         // Optionen:
-        //      /NewHash <Hash>         Nach dem Start wird eine Hash-Regel mit diesem Hash-Wert angelegt
+        //      /NewHash <Datei>        Nach dem Start wird eine Hash-Regel für diese Datei angelegt
         //      /Silent                 wird ignoriert
         //      <Datei>                 Richtlinie aus dieser Datei importieren statt aus der Registry laden
         private void Application_Startup(object sender, StartupEventArgs e)
         {
-            string newHash = null;
+            string newHashFile = null;
             string policyFileName = null;
             for (int i = 0; i < e.Args.Length; i++)
             {
@@ -27,10 +27,10 @@ namespace Restrictor
                     var option = e.Args[i].Substring(1);
                     if (String.Compare(option, "NewHash", true) == 0)
                     {
-                        // Hash-Wert aus dem Parameter übernehmen
+                        // Dateinamen aus dem Parameter übernehmen
                         if (i < e.Args.Length - 1)
                         {
-                            newHash = e.Args[++i];
+                            newHashFile = e.Args[++i];
                         }
                         else
                         {
@@ -68,9 +68,9 @@ namespace Restrictor
             {
                 mainWindow.ImportPolicy(policyFileName);
             }
-            if (!String.IsNullOrWhiteSpace(newHash))
+            if (!String.IsNullOrWhiteSpace(newHashFile))
             {
-                mainWindow.CreateHashRule(newHash);
+                mainWindow.CreateHashRule(newHashFile);
             }
         }
     }

@@ -567,7 +567,7 @@ namespace Restrictor.Model
     
     #endregion INotifyPropertyChanged
 
-    #region ISerializable
+    #region IDeserializationCallback
 
     public void OnDeserialization(object sender)
     {
@@ -577,7 +577,7 @@ namespace Restrictor.Model
         HookRules();
     }
 
-    #endregion ISerializable
+    #endregion IDeserializationCallback
 
   }
 }
