@@ -178,6 +178,8 @@ namespace Restrictor.Model
         {
           if (_rules != null)
           {
+            foreach (Rule rule in _rules)
+              rule.PropertyChanged -= Rule_PropertyChanged;
             _rules.Clear();
             _rules.CollectionChanged -= Rules_CollectionChanged;
           }
@@ -558,11 +560,9 @@ namespace Restrictor.Model
     private void NotifyPropertyChanged(string propertyName)
     {
       if (PropertyChanged != null)
-      {
         PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-        if (propertyName != "IsModified")
-          IsModified = true;
-      }
+      if (propertyName != "IsModified")
+        IsModified = true;
     }
     
     #endregion INotifyPropertyChanged
