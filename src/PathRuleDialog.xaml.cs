@@ -94,6 +94,8 @@ namespace Restrictor
             {
                 edtPath.Text = dlg.SelectedPath;
             }
+            owner.ReleaseHandle();
+            dlg.Dispose();
         }
 
         // Event: Auf OK klicken

@@ -230,7 +230,8 @@ namespace Restrictor.Model
 
         internal static HashRule ForThisProcess()
         {
-            return ForExe(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+            using (System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess())
+                return ForExe(process.MainModule.FileName);
         }
 
         public static IEnumerable<HashRule> Recommended()

@@ -84,8 +84,8 @@ namespace Restrictor.Model
             }
 
             string ruleKeyName = String.Format(@"{0}\{1}\{{{2}}}", levelKeyName, RuleKeyName, Key.ToString());
-            RegistryKey subKey = key.CreateSubKey(ruleKeyName);
-            DumpAttribs(subKey);
+            using (RegistryKey subKey = key.CreateSubKey(ruleKeyName))
+                DumpAttribs(subKey);
         }
 
         public virtual string Name
